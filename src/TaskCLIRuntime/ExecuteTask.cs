@@ -254,10 +254,10 @@ namespace AutoMate.TaskCLIRuntime
                             {
                                 // show information window about running task
                                 LocalShowRunningTaskIndicatorWindow_t showIndicatorWindow = Convert.ToBoolean(TaskHost.TaskInterpreter.RuntimeSettings.ShowRunningTaskWindow) ?
-                                                                                                LocalShowRunningTaskIndicatorWindow_t.Show : LocalShowRunningTaskIndicatorWindow_t.DontShow;
+                                                                                                LocalShowRunningTaskIndicatorWindow_t.Show : LocalShowRunningTaskIndicatorWindow_t.Hide;
                                 // The runtime setting decides first; a command-line value other
                                 // than Inherit overrides it.
-                                if (options.ShowRunningTaskIndicatorWindow != LocalShowRunningTaskIndicatorWindow_t.Inherit)
+                                if (options.ShowRunningTaskIndicatorWindow != LocalShowRunningTaskIndicatorWindow_t.Undefined)
                                     showIndicatorWindow = options.ShowRunningTaskIndicatorWindow;
 
                                 if (showIndicatorWindow == LocalShowRunningTaskIndicatorWindow_t.Show)
