@@ -89,8 +89,15 @@ namespace AutoMate.Tests
         [Fact]
         public void GetTriggerParametersParsesSegmentsBetweenZeroChars()
         {
-            Dictionary<string, string> parameters = ReadTriggers("a=1\0\0flag\0c=2=3\0d=4\0");
+            RunningTaskIPC_VCLMapFile map = new RunningTaskIPC_VCLMapFile(NewMapName());
+            map.Create();
+            map.Data.TriggerParamBuffer = "a=1\0\0flag\0c=2=3\0d=4\0";
+            map.Commit();
+            map.Read();
 
+            Dictionary<string, string> parameters = map.GetTriggerParameters();
+
+            map.Close();
             Assert.Equal(new Dictionary<string, string> { ["a"] = "1", ["flag"] = "", ["d"] = "4" }, parameters);
         }
 
@@ -119,17 +126,5 @@ namespace AutoMate.Tests
         /// two bools, ErrorText and ErrorFunction.
         /// </summary>
         private const int TriggerSlotOffset = 1 + 4096 * 2 + 12 + 256 * 2 + 8 + 2 + 1024 * 2 * 2;
-
-        private static Dictionary<string, string> ReadTriggers(string buffer)
-        {
-            RunningTaskIPC_VCLMapFile map = new RunningTaskIPC_VCLMapFile(NewMapName());
-            map.Create();
-            map.Data.TriggerParamBuffer = buffer;
-            map.Commit();
-            map.Read();
-            Dictionary<string, string> parameters = map.GetTriggerParameters();
-            map.Close();
-            return parameters;
-        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -116,6 +117,24 @@ namespace AutoMate.Tests
 
             Assert.Equal(AMIPCErrorCodes.Stop, data.Erred);
             Assert.Equal(1, data.StepNumber);
+        }
+
+        [Fact]
+        public void TheIndicatorWindowShowsTheRunAndStacksAboveTheLastOne()
+        {
+            RunningTaskIndicatorWindow[] windows = new RunningTaskIndicatorWindow[2];
+            for (int i = 0; i < 2; i++)
+            {
+                var before = Application.OpenForms.OfType<RunningTaskIndicatorWindow>().ToList();
+                Run("", Task(Greeting + "<wait seconds='0.1'/>"));
+                Application.DoEvents();
+                windows[i] = Application.OpenForms.OfType<RunningTaskIndicatorWindow>().Except(before).Single();
+            }
+
+            Assert.Equal(windows[0].Top - windows[1].Height, windows[1].Top);
+            Assert.Equal("Automate 2022 Task Indicator", windows[1].Text);
+            Assert.Subset(windows[1].Controls.OfType<Label>().Select(label => label.Text).ToHashSet(),
+                new HashSet<string> { "Running Automate 2022: T", "Function Name: Main", "Task Step 2: 100% Complete" });
         }
 
         [Fact]

@@ -9,7 +9,8 @@ namespace ParentExample
     /// The parent's side of a run: creates the map, puts its name=value arguments in as trigger
     /// inputs, runs the task, then reads the outcome back. Under Mono a named memory map is seen only
     /// inside the process that made it, so the runtime runs in this process.
-    /// Usage: ParentExample.exe TASKFILE [name=value ...] [runtime switches ...]
+    /// Usage: ParentExample.exe TASKFILE [name=value ...] [runtime switches ...]; the name=value
+    /// arguments before the first switch are the trigger inputs.
     /// </summary>
     public static class Program
     {
@@ -20,10 +21,10 @@ namespace ParentExample
             RunningTaskIPC_VCLMapFile map = new RunningTaskIPC_VCLMapFile(mapName);
             map.Create();
             // Trigger inputs are "name=value" entries, each ended by 0x00.
-            map.Data.TriggerParamBuffer = string.Concat(args.Skip(1).Where(arg => arg.Contains("=")).Select(arg => arg + "\0"));
+            map.Data.TriggerParamBuffer = string.Concat(args.Skip(1).TakeWhile(arg => !arg.StartsWith("/")).Select(arg => arg + "\0"));
             map.Commit();
 
-            new ExecuteTask().Main(new[] { args[0], "/map", mapName }.Concat(args.Skip(1).Where(arg => !arg.Contains("="))).ToArray());
+            new ExecuteTask().Main(new[] { args[0], "/map", mapName }.Concat(args.Skip(1).SkipWhile(arg => !arg.StartsWith("/"))).ToArray());
 
             map.Read();
             // Each text field comes back as its whole slot, padded with 0x00.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace AutoMate.TaskCLIRuntime
 {
@@ -28,9 +29,13 @@ namespace AutoMate.TaskCLIRuntime
         public LocalShowRunningTaskIndicatorWindow_t ShowRunningTaskIndicatorWindow { get; set; } = LocalShowRunningTaskIndicatorWindow_t.Undefined;
         public Dictionary<string, string> VariableNamesAndValues { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>
+        /// The defaults stand when parsing throws, so they take /q from the process's own command
+        /// line to keep the parse-error message quiet.
+        /// </summary>
         public static ExecutionOptions CreateDefaults()
         {
-            return new ExecutionOptions();
+            return new ExecutionOptions { Quiet = Environment.GetCommandLineArgs().Skip(1).Any(arg => arg.Equals("/q", StringComparison.OrdinalIgnoreCase)) };
         }
 
         /// <summary>
@@ -39,7 +44,7 @@ namespace AutoMate.TaskCLIRuntime
         /// </summary>
         public static ExecutionOptions CreateFromCommandLine(string[] args)
         {
-            ExecutionOptions options = CreateDefaults();
+            ExecutionOptions options = new ExecutionOptions();
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
