@@ -25,7 +25,7 @@ namespace AutoMate.Tests
 
         private static string Task(string steps, string password = "")
         {
-            string file = Path.Combine(Path.GetTempPath(), "RunTaskTests" + Guid.NewGuid().ToString("N") + ".xml");
+            string file = Temp(".xml");
             File.WriteAllText(file, "<task name='T' password='" + password + "'><function name='Main'>" + steps + "</function></task>");
             return file;
         }

@@ -54,7 +54,7 @@ namespace AutoMate.TaskCLIRuntime
         {
             if (TaskInterpreter != null)
             {
-                TaskInterpreter.Stop();
+                StopExecution();
                 TaskInterpreter = null;
             }
         }
