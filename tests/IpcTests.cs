@@ -17,6 +17,10 @@ namespace AutoMate.Tests
             string name = NewMapName();
             RunningTaskIPC_VCLMapFile parent = new RunningTaskIPC_VCLMapFile(name);
             parent.Create();
+            RunningTaskIPC_VCLMapFile child = new RunningTaskIPC_VCLMapFile(name);
+            child.Open();
+            child.Read();
+            Assert.Equal(AMIPCErrorCodes.Success, child.Data.Erred);
             IRunningTaskIPCData sent = parent.Data;
             sent.IsWriting = true;
             sent.CommandLine = "task.xml /q";
@@ -35,8 +39,6 @@ namespace AutoMate.Tests
             sent.Variables = "[{\"a\":\"1\"}]";
             parent.Commit();
 
-            RunningTaskIPC_VCLMapFile child = new RunningTaskIPC_VCLMapFile(name);
-            child.Open();
             child.Read();
             IRunningTaskIPCData got = child.Data;
             Assert.True(child.Opened);

@@ -126,7 +126,7 @@ namespace AutoMate.Tests
             for (int i = 0; i < 2; i++)
             {
                 var before = Application.OpenForms.OfType<RunningTaskIndicatorWindow>().ToList();
-                Run("", Task(Greeting + "<wait seconds='0.1'/>"));
+                Run("", Task(Greeting + "<wait seconds='1.2'/>"));
                 Application.DoEvents();
                 windows[i] = Application.OpenForms.OfType<RunningTaskIndicatorWindow>().Except(before).Single();
             }
@@ -134,7 +134,7 @@ namespace AutoMate.Tests
             Assert.Equal(windows[0].Top - windows[1].Height, windows[1].Top);
             Assert.Equal("Automate 2022 Task Indicator", windows[1].Text);
             Assert.Subset(windows[1].Controls.OfType<Label>().Select(label => label.Text).ToHashSet(),
-                new HashSet<string> { "Running Automate 2022: T", "Function Name: Main", "Task Step 2: 100% Complete" });
+                new HashSet<string> { "Running Automate 2022: T", "Function Name: Main", "Task Step 2: 100% Complete", "Time Elapsed: 0:00:01" });
         }
 
         [Fact]

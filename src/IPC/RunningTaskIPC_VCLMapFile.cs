@@ -62,7 +62,7 @@ namespace AutoMate.IPC
             _Data.CommandLine = "";
             _Data.ProcessID = 0;
             _Data.Command = 0;
-            _Data.Erred = AMIPCErrorCodes.Stop;
+            _Data.Erred = AMIPCErrorCodes.Success;
             _Data.TaskName = "";
             _Data.StepNumber = 0;
             _Data.ErrorCode = 0;

@@ -273,7 +273,7 @@ namespace AutoMate.TaskCLIRuntime.UI
         private void OnTimeElapsed(object sender, EventArgs e)
         {
             // Update time elapsed while running (UI)
-            TimeSpan time = TimeSpan.FromSeconds(secondsElapsed++);
+            TimeSpan time = TimeSpan.FromSeconds(++secondsElapsed);
             // Total hours are not capped at 24. Example: 3725 seconds gives "1:02:05".
             TimeElapsedText = string.Format("{0}:{1:mm}:{1:ss}", (int)time.TotalHours, time);
             TimeElapsedLabel.Text = String.Format(RunningTaskIndicatorWindowStrings.TIMEELAPSED, TimeElapsedText);
