@@ -195,16 +195,14 @@ namespace AutoMate.TaskCLIRuntime.UI
             #region CheckForTaskThreadDialogs
 
             //Also look for task thread dialogs.
-            System.Collections.Generic.List<IntPtr> windows=(System.Collections.Generic.List<IntPtr>)WindowEnumerator.FindAllWindows();
+            System.Collections.Generic.List<IntPtr> windows = WindowEnumerator.FindAllWindows();
             foreach (IntPtr window in windows)
             {
                 string className = WindowEnumerator.GetWindowClassName(window);
                 // Windows of this class also count when stacking.
                 if (className == "TfrmTaskRunningAM")
                 {
-                    WindowEnumerator.RECT rect;
-                    if (WindowEnumerator.GetWindowRect(window, out var _rect)) {
-                        rect = _rect;
+                    if (WindowEnumerator.GetWindowRect(window, out WindowEnumerator.RECT rect)) {
                         if (rect.Top < lowestIndicatorWindowTop)
                             lowestIndicatorWindowTop = rect.Top;
                     }
