@@ -253,7 +253,7 @@ namespace AutoMate.TaskCLIRuntime
                             if (ExecutionReady)
                             {
                                 // show information window about running task
-                                LocalShowRunningTaskIndicatorWindow_t showIndicatorWindow = Convert.ToBoolean(TaskHost.TaskInterpreter.RuntimeSettings.ShowRunningTaskWindow) ?
+                                LocalShowRunningTaskIndicatorWindow_t showIndicatorWindow = TaskHost.TaskInterpreter.RuntimeSettings.ShowRunningTaskWindow ?
                                                                                                 LocalShowRunningTaskIndicatorWindow_t.Show : LocalShowRunningTaskIndicatorWindow_t.Hide;
                                 // The runtime setting decides first; a command-line value other
                                 // than Inherit overrides it.
